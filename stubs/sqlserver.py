@@ -64,7 +64,7 @@ class Handler(socketserver.BaseRequestHandler):
         offset, length = struct.unpack('<HH', data[68:72])
         path = os.path.join(FOLDER, data[offset:offset + 2 * length].decode('utf-16-le') + '.db')
         new = not os.path.exists(path)
-        self.db = sqlite3.connect(path, isolation_level=None, check_same_thread=False)
+        self.db = sqlite3.connect(path, isolation_level=None)
         if new and SEED:
             self.db.executescript(open(SEED, encoding='utf-8').read())
         self.db.create_function('OBJECT_ID', 1, self.object_id)
@@ -96,12 +96,12 @@ class Handler(socketserver.BaseRequestHandler):
                 value = int.from_bytes(data[pos + 1:pos + 1 + n], 'little', signed=True) if n else None
                 pos += 1 + n
             elif kind == 0x63 or kind == 0xE7:
-                wide = kind == 0x63 or data[pos:pos + 2] == b'\xff\xff'
+                plp = kind == 0xE7 and data[pos:pos + 2] == b'\xff\xff'
                 pos += 9 if kind == 0x63 else 7
                 if kind == 0x63:
                     n = struct.unpack('<i', data[pos:pos + 4])[0]
                     raw, pos = (data[pos + 4:pos + 4 + n], pos + 4 + n) if n >= 0 else (None, pos + 4)
-                elif wide:
+                elif plp:
                     raw, pos = (None, pos + 8) if data[pos:pos + 8] == b'\xff' * 8 else (b'', pos + 8)
                     while raw is not None:
                         n = struct.unpack('<I', data[pos:pos + 4])[0]

@@ -94,9 +94,9 @@ namespace misaVioCommon.Integration.Navireo
             using (SqlCommand cmd = new SqlCommand("SELECT tw_Symbol, tw_Nazwa, tc_CenaBrutto1, st_Stan FROM dbo.tw__Towar JOIN dbo.tw_Cena ON tc_IdTowar = tw_Id JOIN dbo.tw_Stan ON st_TowId = tw_Id", Cl_Base.vrsSqlConnection))
             {
                 xml.WriteStartElement("produkty");
-                Cl_Base.vrsSqlConnection.Open();
                 try
                 {
+                    Cl_Base.vrsSqlConnection.Open();
                     using (SqlDataReader produkty = cmd.ExecuteReader())
                     {
                         while (produkty.Read())
@@ -109,6 +109,12 @@ namespace misaVioCommon.Integration.Navireo
                             xml.WriteEndElement();
                         }
                     }
+                }
+                catch (SqlException ex)
+                {
+                    // The service learns of this thread's failures only through bledy.
+                    bledy.AppendLine(ex.Message);
+                    return;
                 }
                 finally
                 {
