@@ -3,7 +3,7 @@
 import os, re, socketserver, sqlite3, struct, sys
 
 COLLATION = bytes([0x09, 0x04, 0xD0, 0x00, 0x34])
-STARTS = {'BEGIN', 'SELECT', 'INSERT', 'UPDATE', 'DELETE', 'CREATE', 'DROP'}
+STARTS = {'BEGIN', 'SELECT', 'INSERT', 'UPDATE', 'CREATE'}
 
 
 def b_varchar(s):

@@ -110,6 +110,7 @@ namespace Replikator.Tests
             Sql("UPDATE dbo.mv_Parametry SET par_Wartosc = @wartosc WHERE par_Nazwa = @nazwa", "@nazwa", "WersjaBazy", "@wartosc", "0.9");
             usluga.Cykl();
             Assert.Equal("0\n", stand.FromShop("/powiadomienie"));
+            Assert.Equal(StandIns.Token, Parametr("Token"));
         }
 
         [Fact]
