@@ -24,6 +24,10 @@ namespace misaVioCommon.Integration.Navireo
             get { return typeof(Cl_Controller).Assembly.GetName().Version.ToString(); }
         }
 
+        /// <summary>
+        /// Records the replicated system for the start's log. A database of no known system is
+        /// left to the cycle, whose GetSystemType stops the service.
+        /// </summary>
         public static void PobierzTypSystemu()
         {
             try
