@@ -67,8 +67,8 @@ namespace Replikator.Tests
             Assert.Equal("0", Parametr("TrwaReplikacja"));
             Assert.Equal(0L, Sql("SELECT COUNT(*) FROM dbo.mv_Zamowienie"));
 
-            Sql("UPDATE dbo.mv_Parametry SET par_Wartosc = @wartosc WHERE par_Nazwa = @nazwa", "@nazwa", "CzasUslugi", "@wartosc", "7");
-            Sql("UPDATE dbo.mv_Parametry SET par_Wartosc = @wartosc WHERE par_Nazwa = @nazwa", "@nazwa", "Token", "@wartosc", "abc");
+            Ustaw("CzasUslugi", "7");
+            Ustaw("Token", "abc");
             usluga.Cykl();
             Assert.Equal(7, Cl_Parameters.CzasUslugi);
             Assert.Equal(7 * 60 * 1000, usluga.Timer.Interval);
@@ -79,8 +79,8 @@ namespace Replikator.Tests
         public void CycleDuringFullReplicationChangesNothing()
         {
             usluga.Cykl();
-            Sql("UPDATE dbo.mv_Parametry SET par_Wartosc = @wartosc WHERE par_Nazwa = @nazwa", "@nazwa", "TrwaReplikacja", "@wartosc", "1");
-            Sql("UPDATE dbo.mv_Parametry SET par_Wartosc = @wartosc WHERE par_Nazwa = @nazwa", "@nazwa", "WersjaBazy", "@wartosc", "0.9");
+            Ustaw("TrwaReplikacja", "1");
+            Ustaw("WersjaBazy", "0.9");
             usluga.Cykl();
             Assert.Equal("0.9", Parametr("WersjaBazy"));
         }
@@ -89,7 +89,7 @@ namespace Replikator.Tests
         public void CycleTakesOrdersOnceSendsProductsAndNoticesVersionMismatch()
         {
             usluga.Cykl();
-            Sql("UPDATE dbo.mv_Parametry SET par_Wartosc = @wartosc WHERE par_Nazwa = @nazwa", "@nazwa", "Token", "@wartosc", StandIns.Token);
+            Ustaw("Token", StandIns.Token);
             Cl_Base.endpointAddress = stand.Shop;
             Cl_Base.endpointGuid = "sklep-testowy";
             usluga.Cykl();
@@ -107,7 +107,7 @@ namespace Replikator.Tests
             Assert.Equal(2L, Sql("SELECT COUNT(*) FROM dbo.mv_Zamowienie"));
             Assert.Contains("<produkt symbol=\"KUB-01\" nazwa=\"Kubek ceramiczny\" cena=\"12.30\" stan=\"9\" />", stand.FromShop("/produkty"));
 
-            Sql("UPDATE dbo.mv_Parametry SET par_Wartosc = @wartosc WHERE par_Nazwa = @nazwa", "@nazwa", "WersjaBazy", "@wartosc", "0.9");
+            Ustaw("WersjaBazy", "0.9");
             usluga.Cykl();
             Assert.Equal("0\n", stand.FromShop("/powiadomienie"));
             Assert.Equal(StandIns.Token, Parametr("Token"));
@@ -128,6 +128,11 @@ namespace Replikator.Tests
         private string Parametr(string nazwa)
         {
             return (string)Sql("SELECT par_Wartosc FROM dbo.mv_Parametry WHERE par_Nazwa = @nazwa", "@nazwa", nazwa);
+        }
+
+        private void Ustaw(string nazwa, string wartosc)
+        {
+            Sql("UPDATE dbo.mv_Parametry SET par_Wartosc = @wartosc WHERE par_Nazwa = @nazwa", "@nazwa", nazwa, "@wartosc", wartosc);
         }
 
         private object Sql(string sql, params string[] parametry)
