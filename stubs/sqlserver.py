@@ -165,13 +165,11 @@ class Handler(socketserver.BaseRequestHandler):
         if cursor.description is None:
             return done(0x11, 0xC3, cursor.rowcount) if cursor.rowcount >= 0 else done(1)
         rows = cursor.fetchall()
-        columns = []
+        columns, meta = [], struct.pack('<H', len(cursor.description))
         for i, d in enumerate(cursor.description):
             kinds = {type(r[i]) for r in rows} - {type(None)}
             kind = int if kinds == {int} else float if kinds and kinds <= {int, float} else str
             columns.append(kind)
-        meta = struct.pack('<H', len(columns))
-        for kind, d in zip(columns, cursor.description):
             meta += bytes(4) + b'\1\0' + {int: b'\x26\x08', float: b'\x6d\x08', str: b'\xe7\xff\xff' + COLLATION}[kind] + b_varchar(d[0])
         out = [b'\x81' + meta]
         for r in rows:
