@@ -15,6 +15,7 @@ namespace Replikator
         private bool wysylka;
         private Int32 licznik;
         private Int32 licznikReplikacja;
+        private volatile bool zatrzymana;
         private System.ComponentModel.IContainer components;
 
         public Replikator()
@@ -48,6 +49,7 @@ namespace Replikator
             {
                 // The timer starts before the licence is read. If verification fails below, only
                 // an error is logged and the timer keeps running with no endpoint set.
+                this.zatrzymana = false;
                 timer1.Start();
                 this.pierwszyRaz = true;
                 this.wysylka = false;
@@ -103,8 +105,8 @@ namespace Replikator
         {
             try
             {
-                // The timer is stopped for the whole cycle and restarted in finally, so cycles
-                // never overlap however long one takes.
+                // The timer is stopped for the whole cycle and restarted in finally unless the
+                // service is stopping, so cycles never overlap however long one takes.
                 timer1.Stop();
                 System.Diagnostics.EventLog.WriteEntry("misaVio - Replicator", "Rozpoczęto cykl automatycznej synchronizacji.");
 
@@ -182,8 +184,10 @@ namespace Replikator
 
                 // The service stops itself by name, which must equal ServiceName. The finally
                 // block still runs after this call.
-                System.ServiceProcess.ServiceController service = new System.ServiceProcess.ServiceController("misaVio - Replicator");
-                service.Stop();
+                using (System.ServiceProcess.ServiceController service = new System.ServiceProcess.ServiceController("misaVio - Replicator"))
+                {
+                    service.Stop();
+                }
             }
             catch (Exception ex)
             {
@@ -194,14 +198,19 @@ namespace Replikator
             finally 
             {
                 System.Diagnostics.EventLog.WriteEntry("misaVio - Replicator", "Zakończono cykl automatycznej synchronizacji.");
-                // Reached on every path, including after a stop request, because it sits in
-                // finally.
-                timer1.Start();
+                // Reached on every path because it sits in finally; after a stop request the
+                // timer stays stopped.
+                if (!this.zatrzymana)
+                {
+                    timer1.Start();
+                }
             }
         }
 
         protected override void OnStop()
         {
+            this.zatrzymana = true;
+            timer1.Stop();
             this.wysylka = false;
             this.licznik = 0;
             System.Diagnostics.EventLog.WriteEntry("misaVio - Replicator", "Usługa została zatrzymana.", System.Diagnostics.EventLogEntryType.Information);
