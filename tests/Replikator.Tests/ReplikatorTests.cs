@@ -135,15 +135,9 @@ namespace Replikator.Tests
             Sql("UPDATE dbo.mv_Parametry SET par_Wartosc = @wartosc WHERE par_Nazwa = @nazwa", "@nazwa", nazwa, "@wartosc", wartosc);
         }
 
-        private object Sql(string sql, params string[] parametry)
+        private object Sql(string sql, params object[] parametry)
         {
-            using (SqlConnection con = new SqlConnection(baza))
-            using (SqlCommand cmd = new SqlCommand(sql, con))
-            {
-                for (int i = 0; i < parametry.Length; i += 2) cmd.Parameters.AddWithValue(parametry[i], parametry[i + 1]);
-                con.Open();
-                return cmd.ExecuteScalar();
-            }
+            return Cl_Base.Wykonaj(new SqlConnection(baza), sql, parametry);
         }
     }
 }
