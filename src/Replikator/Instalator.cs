@@ -1,6 +1,3 @@
-using System.Configuration.Install;
-using System.ServiceProcess;
-
 namespace Replikator
 {
     /// <summary>
